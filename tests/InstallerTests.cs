@@ -25,6 +25,7 @@ public class InstallerTests
         if (full)
         {
             File.Copy(Stub, dir + "PI_Drivers/DPInst_x64.exe");
+            File.Copy(Stub, dir + "PI_Drivers/DPInst_x86.exe");
             File.WriteAllText(dir + "OrgLab64/orglab_64.dll", "");
         }
         Environment.CurrentDirectory = dir;
@@ -53,7 +54,9 @@ public class InstallerTests
         string dir = Target(true, true);
         Install(dir, "true");
         string[] log = Log(2);
+        // The 64-bit OS (as Mono reports here) takes DPInst_x64.exe, though both are shipped.
         Assert.Contains("DPInst_x64.exe " + (Environment.OSVersion.Version.Major < 6 ? "/LM" : "/F /SW"), log);
+        Assert.DoesNotContain(log, l => l.StartsWith("DPInst_x86"));
         Assert.Contains(@"regsvr32.exe /s " + dir + @"\OrgLab64\orglab_64.dll", log);
     }
 

@@ -23,7 +23,7 @@ namespace InstallerPSTrace
 
             string driverFolder = Context.Parameters["targetdir"] + "PI_Drivers";
             string args = Environment.OSVersion.Version.Major < 6 ? "/LM" : "/F /SW";
-            bool executed = RunIfExists(driverFolder + @"\DPInst_x86.exe",args);
+            bool executed = !Environment.Is64BitOperatingSystem && RunIfExists(driverFolder + @"\DPInst_x86.exe",args);
             executed = executed || RunIfExists(driverFolder + @"\DPInst_x64.exe",args);
             
             if( !executed )
