@@ -31,10 +31,10 @@ namespace InstallerPSTrace
 
             
 
-            RegistryKey vc2012rx64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, 
+            RegistryKey vc2012Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, 
                 Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing", false);
 
-            if (vc2012rx64 == null)
+            if (vc2012Key == null)
             {
                 string vcarch = Environment.Is64BitOperatingSystem ? "vcredist_x64.exe" : "vcredist_x86.exe";
                 
